@@ -698,7 +698,7 @@ namespace ZenveTo
 
             try
             {
-                var actionResult = PerformIISActions(productName, action, foundSite, selectedExistingSite, inputSiteName, inputHostName, inputPort, inputIpAddress, inputFilePath, appDir).Result;
+                var actionResult = PerformIISActions(productName, action, foundSite, selectedExistingSite, inputSiteName, inputHostName, inputPort, inputIpAddress, inputFilePath, appDir, session).Result;
                 return actionResult;
             }
             catch (Exception ex)
