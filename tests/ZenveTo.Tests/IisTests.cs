@@ -90,13 +90,12 @@ public class IisTests : IDisposable
     [InlineData("New|127.0.0.1|9090", "FAILED", "The IP Address and Port bindings overlap bindings set by Other. Please fix the binding issues and try again.")]
     [InlineData("New|127.0.0.2|8080", "FAILED", "The Port bindings overlap bindings set by Mail. Please fix the binding issues and try again.")]
     [InlineData("New|*|9090", "FAILED", "The Port bindings overlap bindings set by Other. Please fix the binding issues and try again.")]
-    public void ValidateSiteSettings_FindsNameAndBindingConflicts(string data, string result, string error)
+    [InlineData("New|*|port", "WAITING", "", ActionResult.Failure)]
+    public void ValidateSiteSettings_FindsNameAndBindingConflicts(string data, string result, string error, ActionResult action = ActionResult.Success)
     {
         var session = Sessions.With(data);
-        Assert.Equal(ActionResult.Success, CustomActions.ValidateSiteSettings(session));
+        Assert.Equal(action, CustomActions.ValidateSiteSettings(session));
         Assert.Equal((result, error), (session["VERIFY_SITE_RESULT"], session["IIS_CREATE_ERROR_TEXT"]));
-
-        Assert.Equal(ActionResult.Failure, CustomActions.ValidateSiteSettings(Sessions.With("New|*|port")));
     }
 
     [Fact]
