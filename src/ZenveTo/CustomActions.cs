@@ -155,10 +155,9 @@ namespace ZenveTo
 
             try
             {
-                // This removes the parent of rootFolder, one level above the folder that was
-                // copied, not just the copied folder. It runs only after the whole copy succeeded,
-                // so settings are copied before their source is deleted.
-                DeleteDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SmarterTools"));
+                // Only the copied folder is removed, and only after the whole copy succeeded, so
+                // settings are copied before their source is deleted.
+                DeleteDirectory(rootFolder);
             }
             catch (Exception)
             {
@@ -636,12 +635,12 @@ namespace ZenveTo
                 }
 
                 // Moves the detected site to the top of the list. The name match is ordinal and
-                // case-sensitive.
+                // case-sensitive; a site that is not listed leaves the list as it is.
                 if (!string.IsNullOrWhiteSpace(foundSite))
                 {
                     var found = foundSites.FirstOrDefault(x => string.Equals(x.Name, foundSite));
-                    foundSites.Remove(found);
-                    foundSites.Insert(0, found);
+                    if (foundSites.Remove(found))
+                        foundSites.Insert(0, found);
                 }
 
                 // Each entry is the site name followed by its application path. "MySite" with

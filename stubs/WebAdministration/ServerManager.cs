@@ -173,7 +173,10 @@ namespace Microsoft.Web.Administration
         /// </summary>
         public ObjectState State => Enum.Parse<ObjectState>((string)element.Attribute("state") ?? nameof(ObjectState.Started));
 
-        public ObjectState Stop() => SetState(ObjectState.Stopped);
+        // As on IIS, stopping a pool that is already stopped throws.
+        public ObjectState Stop() => State == ObjectState.Stopped
+            ? throw new InvalidOperationException($"Application pool {Name} is already stopped.")
+            : SetState(ObjectState.Stopped);
 
         public ObjectState Start() => SetState(ObjectState.Started);
 

@@ -120,6 +120,11 @@ public class IisTests : IDisposable
         Assert.Equal(["Other", "Mail", "Mail/app"], session.ControlItems["LISTBOX_IISWEBSITES"]);
         Assert.Equal(("3", "Other"), (session["FOUND_SITES_COUNT"], session["LISTBOX_IISWEBSITES"]));
 
+        // A found site that is not a listed site name leaves the list in order.
+        session["FOUND_SITE"] = "Mail/app";
+        Assert.Equal(ActionResult.Success, CustomActions.ListCurrentWebsites(session));
+        Assert.Equal(["Mail", "Mail/app", "Other"], session.ControlItems["LISTBOX_IISWEBSITES"]);
+
         File.Delete(config);
         Assert.Equal(ActionResult.Failure, CustomActions.ListCurrentWebsites(session));
         Assert.Equal("-1", session["FOUND_SITES_COUNT"]);

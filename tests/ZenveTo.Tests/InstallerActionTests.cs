@@ -40,6 +40,9 @@ public class InstallerActionTests
         Directory.CreateDirectory(Path.Combine(source, "Domains"));
         File.WriteAllText(Path.Combine(source, "settings.json"), "{}");
         File.WriteAllText(Path.Combine(source, "Domains", "domain.json"), "{}");
+        string otherProduct = Path.Combine(vendorFolder, "Other", "data.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(otherProduct));
+        File.WriteAllText(otherProduct, "{}");
         string install = Directory.CreateTempSubdirectory().FullName;
         string settings = Path.Combine(install, "Service", "Settings");
         Directory.CreateDirectory(settings);
@@ -49,7 +52,8 @@ public class InstallerActionTests
             Assert.Equal(ActionResult.Success, CustomActions.InstallActionMove17BetaFolders(Sessions.With($"SmarterMail|{install}")));
             Assert.True(File.Exists(Path.Combine(settings, "settings.json")));
             Assert.True(File.Exists(Path.Combine(settings, "Domains", "domain.json")));
-            Assert.False(Directory.Exists(vendorFolder));
+            Assert.False(Directory.Exists(source));
+            Assert.True(File.Exists(otherProduct));
 
             // Settings already in the install are left alone, and so is the source.
             Directory.CreateDirectory(source);

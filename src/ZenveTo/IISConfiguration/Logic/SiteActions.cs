@@ -97,7 +97,9 @@ namespace ZenveTo.IISConfiguration.Logic
         {
             var stopwatch = new Stopwatch();
             stopwatch.Start();
-            appPool.Stop();
+            // A pool that is already stopped is left as it is, since stopping it again throws.
+            if (appPool.State != ObjectState.Stopped)
+                appPool.Stop();
             // Stop only requests the change, so the state is polled every 100 ms for up to two
             // minutes.
             while (appPool.State != ObjectState.Stopped && stopwatch.Elapsed < TimeSpan.FromMinutes(2))
