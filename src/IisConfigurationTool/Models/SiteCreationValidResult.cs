@@ -1,8 +1,3 @@
-using System;
-using IisConfigurationTool.Models.Enums;
-using Microsoft.Web.Administration;
-using Site = Microsoft.Web.Administration.Site;
-
 namespace IisConfigurationTool.Models
 {
     /// <summary>

@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Threading.Tasks;
 using IisConfigurationTool.Logic;
-using IisConfigurationTool.Models.Enums;
 using Microsoft.Web.Administration;
 
 namespace ZenveTo.IISConfiguration.Logic
