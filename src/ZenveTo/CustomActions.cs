@@ -148,9 +148,9 @@ namespace ZenveTo
             var destinationFolder = Path.Combine(installDirectory, "Service", "Settings");
 
             // Copies the whole tree under rootFolder, not just settings.json.
-            var sucess = CloneDirectory(rootFolder, destinationFolder);
+            var success = CloneDirectory(rootFolder, destinationFolder);
 
-            if (!sucess)
+            if (!success)
                 return ActionResult.MsiError;
 
             try
@@ -697,8 +697,7 @@ namespace ZenveTo
 
             try
             {
-                var actionResult = PerformIISActions(productName, action, foundSite, selectedExistingSite, inputSiteName, inputHostName, inputPort, inputIpAddress, inputFilePath, appDir, session).Result;
-                return actionResult;
+                return PerformIISActions(productName, action, foundSite, selectedExistingSite, inputSiteName, inputHostName, inputPort, inputIpAddress, inputFilePath, appDir, session).Result;
             }
             catch (Exception ex)
             {
@@ -845,9 +844,6 @@ namespace ZenveTo
                 return ActionResult.Failure;
 
             bool errored = false;
-            string siteName = "";
-
-            CurrentConfigurationItem existingConfig;
 
             // The action name is matched case-insensitively.
             switch (action.ToUpperInvariant())
@@ -856,11 +852,9 @@ namespace ZenveTo
                     try
                     {
                         var site = SplitSiteIntoParts(selectedExistingSite);
-                        siteName = site.siteId;
                         var config = SiteDetection.UseExistingSite(site.siteId, site.appString);
                         // The product is set on the detected configuration before validation.
                         config.Product = productType;
-                        existingConfig = config;
                         // The existing site is validated against the MRS folder under appDir.
                         SiteValidation.ValidateSite(config, site.appString, Path.Combine(appDir, "MRS"));
                     }
@@ -875,8 +869,6 @@ namespace ZenveTo
 
                     try
                     {
-                        siteName = inputSiteName;
-
                         var config = new CurrentConfigurationItem()
                         {
                             Product = productType,
